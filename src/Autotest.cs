@@ -367,7 +367,7 @@ namespace VPNFacile
                 { "reddit.com", new[] { IPAddress.Parse("151.101.1.140"), IPAddress.Parse("151.101.65.140") } },
                 { "www.reddit.com", new[] { IPAddress.Parse("151.101.1.140"), IPAddress.Parse("10.0.0.1") } }
             };
-            string[] pas;
+            List<string> pas;
             List<string> blocs = SitesSansVpn.Resoudre(new[] { "reddit.com", "inconnu.ca" }, n =>
             {
                 IPAddress[] t;

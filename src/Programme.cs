@@ -185,6 +185,14 @@ namespace VPNFacile
         }
     }
 
+    // Dans cet ordre : la liste du radar est triée ainsi.
+    public enum Statut
+    {
+        Protege,
+        Decouvert,
+        Local
+    }
+
     public sealed class Connexion
     {
         public int Pid;
@@ -560,9 +568,26 @@ namespace VPNFacile
         }
     }
 
+    // L'adresse que voient les sites web, donnée par un service « quelle est mon IP » en texte simple.
+    public static class AdresseVisible
+    {
+        public static string Trouver()
+        {
+            HttpWebRequest requete = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("VPNFACILE_ADRESSE_VISIBLE") ?? "https://api.ipify.org");
+            requete.Timeout = 5000;
+            requete.ReadWriteTimeout = 5000;
+            requete.UserAgent = "VPN-Facile";
+            using (WebResponse reponse = requete.GetResponse())
+            using (StreamReader lecteur = new StreamReader(reponse.GetResponseStream(), Encoding.UTF8))
+            {
+                return IPAddress.Parse(lecteur.ReadToEnd().Trim()).ToString();
+            }
+        }
+    }
+
     public static class ServeurPartage
     {
-        public const string Adresse = "http://203.0.113.1:8080";
+        public static string Adresse => Environment.GetEnvironmentVariable("VPNFACILE_SERVEUR_PARTAGE") ?? "http://203.0.113.1:8080";
 
         // Clé publique attendue du serveur : preuve que le poste parle bien au vrai serveur.
         public const string CleAttendue = "iGyir5HuvkZLCEHaMIpS0DA4mxum05wfbfJa+dHkAHs=";
