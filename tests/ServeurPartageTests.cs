@@ -25,6 +25,11 @@ namespace VPNFacile.Tests
                     RedirectStandardOutput = true
                 });
                 Adresse = processus.StandardOutput.ReadLine();
+                // Sans lui, le réglage vide renverrait le programme vers l'adresse fixe du vrai serveur.
+                if (Adresse == null)
+                {
+                    throw new InvalidOperationException("serveur-partage.py n'a pas démarré.");
+                }
                 Environment.SetEnvironmentVariable("VPNFACILE_SERVEUR_PARTAGE", Adresse);
             }
 
