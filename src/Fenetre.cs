@@ -240,7 +240,7 @@ namespace VPNFacile
             // The shield setting is saved together with the configuration, so it can only be
             // changed when one exists and the tunnel is down.
             chkBouclier.Enabled = config != null && !dernier.ServiceActif && !occupe;
-            btnAction.Enabled = !occupe;
+            btnAction.Enabled = btnGratuit.Enabled = !occupe;
 
             if (config != null)
             {
@@ -377,7 +377,7 @@ namespace VPNFacile
         async Task Occuper(string message, Action travail, Action ensuite = null)
         {
             occupe = true;
-            btnAction.Enabled = btnImporter.Enabled = btnServeur.Enabled = false;
+            btnAction.Enabled = btnImporter.Enabled = btnServeur.Enabled = btnGratuit.Enabled = chkBouclier.Enabled = false;
             Etat(Orange, message, "");
             // The follow-up action runs only if the work succeeds. After a failure the error box
             // is shown and the follow-up state is left unchanged.

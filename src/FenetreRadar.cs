@@ -92,8 +92,9 @@ namespace VPNFacile
             // thread. Rafraichir catches everything to prevent that.
             minuteur.Tick += async (s, e) => await Rafraichir();
             // The first read runs as soon as the window shows, and the timer starts only after it,
-            // so the list is not left empty for two seconds.
-            Shown += async (s, e) => { await Rafraichir(); minuteur.Start(); };
+            // so the list is not left empty for two seconds. A window closed during that read
+            // stays stopped.
+            Shown += async (s, e) => { await Rafraichir(); if (!IsDisposed) minuteur.Start(); };
             FormClosed += (s, e) => minuteur.Stop();
         }
 
