@@ -10,8 +10,21 @@ namespace VPNFacile.Tests
 {
     // Les fenêtres dans ce processus (sous Xvfb), sur le fil du test : une seule classe, pour
     // qu'aucun autre test ne crée de fenêtre en même temps.
-    public class FenetresTests
+    public class FenetresTests : IDisposable
     {
+        readonly SynchronizationContext avant = SynchronizationContext.Current;
+
+        // Les suites des await des fenêtres reviennent sur ce fil, comme dans le programme.
+        public FenetresTests()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
+        public void Dispose()
+        {
+            SynchronizationContext.SetSynchronizationContext(avant);
+        }
+
         // Fait tourner les messages de la fenêtre jusqu'à ce que la condition soit vraie ou que
         // le délai soit passé.
         static void Attendre(Func<bool> condition, int delai)
@@ -27,8 +40,6 @@ namespace VPNFacile.Tests
         [Fact]
         public void PendantUneDemandeDePlaceLeServeurGratuitNePeutPasEtreRedemande()
         {
-            SynchronizationContext avant = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             string dossier = Outils.DossierNeuf();
             var porte = new ManualResetEventSlim();
             int demandes = 0;
@@ -54,7 +65,6 @@ namespace VPNFacile.Tests
             finally
             {
                 porte.Set();
-                SynchronizationContext.SetSynchronizationContext(avant);
                 if (Directory.Exists(dossier))
                 {
                     Directory.Delete(dossier, true);
@@ -65,8 +75,6 @@ namespace VPNFacile.Tests
         [Fact]
         public void UnRadarFermePendantSaPremiereLectureNeRelitPlus()
         {
-            SynchronizationContext avant = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var porte = new ManualResetEventSlim();
             int lectures = 0;
             try
@@ -84,7 +92,6 @@ namespace VPNFacile.Tests
             finally
             {
                 porte.Set();
-                SynchronizationContext.SetSynchronizationContext(avant);
             }
         }
     }
