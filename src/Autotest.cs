@@ -352,11 +352,11 @@ namespace VPNFacile
             // 72 routes = 24 IPv4 blocks left after removing the /24, plus 48 IPv6 blocks left
             // after removing the /48.
             Verifier("fichier sans sites : relu sans erreur", ConfigWireGuard.Lire(modifie.Ecrire()).Pairs[0].IpAutorisees.Count == 72);
-            ConfigWireGuard quatre = ConfigWireGuard.Lire(Fichier("", "", "0.0.0.0/0, ::/0")).SansReseaux(new[] { "151.101.1.0/24" });
+            ConfigWireGuard ipv4Seul = ConfigWireGuard.Lire(Fichier("", "", "0.0.0.0/0, ::/0")).SansReseaux(new[] { "151.101.1.0/24" });
             // Only an IPv4 block is excluded, yet ::/0 is expected as ::/1 and 8000::/1. Those two
             // halves still cover all of IPv6, but the config no longer counts as sending all
             // traffic.
-            Verifier("fichier sans sites : IPv4 seul, IPv6 coupé en deux", !quatre.CoupeCircuit && quatre.Pairs[0].IpAutorisees.Contains("::/1") && quatre.Pairs[0].IpAutorisees.Contains("8000::/1"));
+            Verifier("fichier sans sites : IPv4 seul, IPv6 coupé en deux", !ipv4Seul.CoupeCircuit && ipv4Seul.Pairs[0].IpAutorisees.Contains("::/1") && ipv4Seul.Pairs[0].IpAutorisees.Contains("8000::/1"));
             // An empty exclusion list must leave the routes untouched, so the kill switch stays
             // on.
             Verifier("fichier sans sites : liste vide = inchangé", ConfigWireGuard.Lire(Fichier("", "", "0.0.0.0/0, ::/0")).SansReseaux(new string[0]).CoupeCircuit);
@@ -367,15 +367,15 @@ namespace VPNFacile
                 { "reddit.com", new[] { IPAddress.Parse("151.101.1.140"), IPAddress.Parse("151.101.65.140") } },
                 { "www.reddit.com", new[] { IPAddress.Parse("151.101.1.140"), IPAddress.Parse("10.0.0.1") } }
             };
-            List<string> pas;
+            List<string> introuvables;
             List<string> blocs = SitesSansVpn.Resoudre(new[] { "reddit.com", "inconnu.ca" }, n =>
             {
                 IPAddress[] t;
                 if (faux.TryGetValue(n, out t)) return t;
                 throw new SocketException(11001);
-            }, 0, out pas);
+            }, 0, out introuvables);
             Verifier("recherche : blocs sans doublon", blocs.Count == 2 && blocs.Contains("151.101.1.0/24") && blocs.Contains("151.101.65.0/24"));
-            Verifier("recherche : site introuvable signalé", pas.SequenceEqual(new[] { "inconnu.ca" }));
+            Verifier("recherche : site introuvable signalé", introuvables.SequenceEqual(new[] { "inconnu.ca" }));
 
             // This folder has a fixed name, unlike the others. It is deleted first so that sites
             // left by an earlier run do not break the "no site at start" check.

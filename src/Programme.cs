@@ -175,10 +175,10 @@ namespace VPNFacile
             {
                 fenetre.DemanderPlaceAuDemarrage();
             }
-            int ou = Array.IndexOf(args, "--radar");
-            if (ou >= 0 && ou + 1 < args.Length)
+            int radarAt = Array.IndexOf(args, "--radar");
+            if (radarAt >= 0 && radarAt + 1 < args.Length)
             {
-                fenetre.CapturerRadar(args[ou + 1]);
+                fenetre.CapturerRadar(args[radarAt + 1]);
             }
             Application.Run(fenetre);
             return 0;
@@ -348,15 +348,15 @@ namespace VPNFacile
             {
                 return null;
             }
-            IPAddress dist = new IPAddress(Octets(l, 24));
-            if (dist.Equals(IPAddress.IPv6Any))
+            IPAddress distante = new IPAddress(Octets(l, 24));
+            if (distante.Equals(IPAddress.IPv6Any))
             {
                 return null;
             }
             return new Connexion
             {
                 Locale = new IPAddress(Octets(l, 0)),
-                Distante = dist,
+                Distante = distante,
                 Port = Port(Marshal.ReadInt32(l, 44)),
                 Pid = Marshal.ReadInt32(l, 52)
             };
