@@ -264,7 +264,7 @@ namespace VPNFacile
 
         // Retire des réseaux de la route par défaut, pour qu'ils soient joints
         // directement plutôt qu'à travers le tunnel.
-        public ConfigWireGuard SansReseaux(System.Collections.Generic.ICollection<string> exclus)
+        public ConfigWireGuard SansReseaux(ICollection<string> exclus)
         {
             var c = Lire(Ecrire());
             if (c.Pairs.Count != 1 || exclus.Count == 0) return c;

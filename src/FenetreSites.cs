@@ -157,7 +157,7 @@ namespace VPNFacile
             // are all loaded, even if there are more than 20.
             if (liste.Items.Count >= 20)
             {
-                lblMessage.Text = "La liste est pleine (" + 20 + " sites au plus).";
+                lblMessage.Text = "La liste est pleine (20 sites au plus).";
                 return;
             }
 

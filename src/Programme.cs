@@ -601,7 +601,7 @@ namespace VPNFacile
             // cles[0] is the private key and cles[1] the public key. Only the public key is sent,
             // and the private key goes only into the local configuration.
             string[] cles = moteur.GenererCles();
-            string corps = new JavaScriptSerializer().Serialize(new System.Collections.Generic.Dictionary<string, string> { { "cle", cles[1] } });
+            string corps = new JavaScriptSerializer().Serialize(new Dictionary<string, string> { { "cle", cles[1] } });
             HttpWebRequest requete = (HttpWebRequest)WebRequest.Create(Adresse + "/cle");
             requete.Method = "POST";
             requete.ContentType = "application/json";
